@@ -1,0 +1,330 @@
+using System;
+using Microsoft.SqlServer.Management.Smo;
+using Microsoft.SqlServer.Management.Common;
+
+internal partial class Module1
+{
+    unsafe internal static int SQLServerDisconnect()
+    {
+        tf();
+        return 0;
+    }
+    unsafe internal static int SQLServerDatabaseDoesExist(sbyte* szDatabaseName)
+    {
+        GlobalObjects.gSvr.Databases.Refresh();
+
+        if (GlobalObjects.gSvr.Databases.Contains(new string(szDatabaseName)) == true)
+        {
+            return 1;
+        }
+
+        return 0;
+    }
+    unsafe internal static int SQLServerLoginAbleToLogin(sbyte* szServerInstanceName, sbyte* szLoginName, sbyte* szPassword)
+    {
+        ServerConnection tmpCon = new ServerConnection();
+        tmpCon.ServerInstance = new string(szServerInstanceName);
+        tmpCon.LoginSecure = false;
+        tmpCon.Login = new string(szLoginName);
+        tmpCon.Password = new string(szPassword);
+
+        try
+        {
+            new Server(tmpCon).Refresh();
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            tf();
+            SMOErrorHandler(ex, 2);
+            return 1;
+        }
+    }
+    unsafe internal static int SQLServerDatabaseDelete(sbyte* szDatabaseName)
+    {
+        int iReturnCode = 0;
+        bool bOK = true;
+        Exception exSql = null;
+        
+        try
+        {
+            // delete database
+            
+            GlobalObjects.gSvr.Databases.Refresh();
+
+            if (GlobalObjects.gSvr.Databases.Contains(new string(szDatabaseName)) == bOK)
+            {
+                GlobalObjects.gSvr.KillDatabase(new string(szDatabaseName));
+            }
+
+            iReturnCode = 0;
+        }
+        catch (Exception ex)
+        {
+            exSql = ex;
+
+            // some error handling
+            tf();
+            SMOErrorHandler(exSql, 1);
+            iReturnCode = 1;
+        }
+
+        return iReturnCode;
+    }
+    unsafe internal static int SQLServerLoginDoesExist(sbyte* szLoginName)
+    {
+        GlobalObjects.gSvr.Logins.Refresh();
+
+        if (GlobalObjects.gSvr.Logins.Contains(new string(szLoginName)) == true)
+        {
+            return 1;
+        }
+
+        return 0;
+    }
+    unsafe internal static int SQLServerLoginCreate(sbyte* szLoginName, sbyte* szPassword, sbyte* szDatabaseName)
+    {
+        Login objLogin = null;
+        
+        Exception exSql = null;
+        
+        try
+        {
+            objLogin = new Login(GlobalObjects.gSvr, new string(szLoginName));
+            objLogin.DefaultDatabase = new string(szDatabaseName);
+            objLogin.LoginType = LoginType.SqlLogin;
+            objLogin.PasswordPolicyEnforced = false;
+            objLogin.Create(new string(szPassword));
+
+            return 0;
+        }
+        catch (Exception e)
+        {
+            exSql = e;
+
+            // some error handling
+            tf();
+            SMOErrorHandler(exSql, 1);
+            return 1;
+        }
+    }
+    unsafe internal static int SQLServerLoginPasswordChange(sbyte* szLoginName, sbyte* szPassword)
+    {
+        Login objLogin = null;
+        
+        Exception exSql = null;
+
+        try
+        {
+            objLogin = new Login(GlobalObjects.gSvr, new string(szLoginName));
+            objLogin.Refresh();
+            objLogin.ChangePassword(new string(szPassword), true, false);
+
+            return 0;
+        }
+        catch (Exception e)
+        {
+            exSql = e;
+
+            // some error handling
+            tf();
+            SMOErrorHandler(exSql, 1);
+            return 1;
+        }
+    }
+    unsafe internal static int SQLServerDatabaseSetOwner(sbyte* szDatabaseName, sbyte* szOwner)
+    {
+        Database objDB = null;
+        
+        Exception exSql = null;
+        
+        try
+        {
+            objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
+            objDB.Refresh();
+
+            objDB.SetOwner(new string(szOwner));
+
+            return 0;
+        }
+        catch (Exception e)
+        {
+            exSql = e;
+
+            // some error handling
+            tf();
+            SMOErrorHandler(exSql, 1);
+            return 1;
+        }
+    }
+    unsafe internal static int SQLServerDatabaseRoleDoesExist(sbyte* szDatabaseName, sbyte* szDatabaseRoleName)
+    {
+        Database objDB = null;
+        
+        objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
+
+        objDB.Refresh();
+        objDB.Roles.Refresh();
+
+        if (objDB.Roles.Contains(new string(szDatabaseRoleName)) == true)
+        {
+            return 1;
+        }
+
+        return 0;
+    }
+    unsafe internal static int SQLServerDatabaseRoleCreate(sbyte* szDatabaseName, sbyte* szDatabaseRoleName)
+    {
+        Database objDB = null;
+        Exception exSql = null;
+        DatabaseRole objRole = null;
+        
+        try
+        {
+            objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
+            objDB.Refresh();
+
+            objRole = new DatabaseRole(objDB, new string(szDatabaseRoleName));
+            objRole.Create();
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            exSql = ex;
+
+            // some error handling
+            tf();
+            SMOErrorHandler(exSql, 1);
+            return 1;
+        }
+    }
+    unsafe internal static int SQLServerDatabaseRoleDelete(sbyte* szDatabaseName, sbyte* szDatabaseRoleName)
+    {
+        int iReturnCode = 0;
+        Exception exSql = null;
+        DatabaseRole objRole = null;
+        Database objDB = null;
+        
+        iReturnCode = 0;
+
+        if (SQLServerDatabaseRoleDoesExist(szDatabaseName, szDatabaseRoleName) != 0)
+        {
+            try
+            {
+                objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
+                objDB.Refresh();
+                
+                objRole = new DatabaseRole(objDB, new string(szDatabaseRoleName));
+                objRole.Refresh();
+
+                objRole.Drop();
+                iReturnCode = 0;
+            }
+            catch (Exception ex)
+            {
+                exSql = ex;
+
+                // some error handling
+                tf();
+                SMOErrorHandler(exSql, 1);
+                iReturnCode = 1;
+            }
+        }
+
+        return iReturnCode;
+    }
+    unsafe internal static int SQLServerDatabaseUserDoesExist(sbyte* szDatabaseName, sbyte* szuserName)
+    {
+        Database objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
+
+        objDB.Refresh();
+        objDB.Users.Refresh();
+
+        if (objDB.Users.Contains(new string(szuserName)) == true)
+        {
+            return 1;
+        }
+
+        return 0;
+    }
+    unsafe internal static int SQLServerDatabaseUserCreate(sbyte* szDatabaseName, sbyte* szuserName, sbyte* szloginName, sbyte* szDatabaseRoleName)
+    {
+        Database objDB = null;
+        User objUser = null;
+        Exception exSql = null;
+        
+        try
+        {
+            objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
+            objDB.Refresh();
+
+            objUser = new User(objDB, new string(szuserName));
+            objUser.Login = new string(szloginName);
+            objUser.DefaultSchema = new string(szloginName);
+            objUser.Create();
+
+            objUser.Refresh();
+            objUser.AddToRole(new string(szDatabaseRoleName));
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            exSql = ex;
+
+            // some error handling
+            tf();
+            SMOErrorHandler(exSql, 1);
+            return 1;
+        }
+    }
+    unsafe internal static int SQLServerDatabaseUserDelete(sbyte* szDatabaseName, sbyte* szuserName)
+    {
+        int iReturnCode = 0;
+        Exception exSql = null;
+        User objuser = null;
+        Database objDB = null;
+
+        iReturnCode = 0;
+
+        if (SQLServerDatabaseUserDoesExist(szDatabaseName, szuserName) != 0)
+        {
+            try
+            {
+                objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
+                objDB.Refresh();
+                
+                objuser = new User(objDB, new string(szuserName));
+                objuser.Refresh();
+
+                objuser.Drop();
+                iReturnCode = 0;
+            }
+            catch (Exception ex)
+            {
+                exSql = ex;
+                // some error handling
+                tf();
+                SMOErrorHandler(exSql, 1);
+                iReturnCode = 1;
+            }
+        }
+
+        return iReturnCode;
+    }
+    internal static int SQLServerInit()
+    {
+        int iReturnCode;
+        try
+        {
+            SQLServerInitInMsqladm();
+            return 0;
+        }
+        catch (Exception e)
+        {
+            SMOErrorHandler(e, 1);
+            iReturnCode = 1;
+        }
+
+        return iReturnCode;
+    }
+}
