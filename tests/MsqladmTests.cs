@@ -51,9 +51,14 @@ public class MsqladmTests : IDisposable
         Assert.Equal(0, Run("LoginDoesExist", "carl"));
         Assert.Equal(0, Run("LoginCreate", "carl", "pw2", "shop"));
         Assert.Contains("login\tcarl\tpw2\tshop\n", Server);
+        StringWriter objError = new StringWriter();
+        Console.SetError(objError);
         Assert.Equal(1, Run("LoginCreate", "carl", "pw3", "shop"));
+        Assert.StartsWith("error: ", objError.ToString());
         Assert.Equal(0, Run("LoginPasswordChange", "carl", "pw4"));
+        objError.GetStringBuilder().Clear();
         Assert.Equal(1, Run("LoginAbleToLogin", szServer, "carl", "pw2"));
+        Assert.StartsWith("warning: ", objError.ToString());
         Assert.Equal(0, Run("LoginAbleToLogin", szServer, "carl", "pw4"));
     }
 
