@@ -94,7 +94,11 @@ namespace Microsoft.SqlServer.Management.Smo
         }
         internal static string[] Need(List<string[]> rows, params string[] key)
         {
-            return Find(rows, key) ?? throw new Exception(key[0] + " " + string.Join(".", key.Skip(1)) + " does not exist");
+            return Find(rows, key) ?? throw new Exception(Named(key) + " does not exist");
+        }
+        internal static string Named(string[] key)
+        {
+            return key[0] + " " + string.Join(".", key.Skip(1));
         }
     }
 
@@ -138,7 +142,7 @@ namespace Microsoft.SqlServer.Management.Smo
         {
             if (Server.Find(rows, key) != null)
             {
-                throw new Exception(key[0] + " " + key.Last() + " already exists");
+                throw new Exception(Server.Named(key) + " already exists");
             }
 
             rows.Add(key.Concat(fields).ToArray());
@@ -151,10 +155,8 @@ namespace Microsoft.SqlServer.Management.Smo
             rows.RemoveAll(isPart);
             objSvr.Write(rows);
         }
-        internal void Change(int iField, string szValue, params string[] need)
+        internal void Change(List<string[]> rows, int iField, string szValue)
         {
-            List<string[]> rows = objSvr.Read();
-            Server.Need(rows, need);
             Server.Need(rows, key)[iField] = szValue;
             objSvr.Write(rows);
         }
@@ -175,7 +177,7 @@ namespace Microsoft.SqlServer.Management.Smo
         }
         public void ChangePassword(string szPassword, bool bUnlock, bool bMustChange)
         {
-            Change(2, szPassword, key);
+            Change(objSvr.Read(), 2, szPassword);
         }
     }
 
@@ -191,7 +193,9 @@ namespace Microsoft.SqlServer.Management.Smo
         }
         public void SetOwner(string szOwner)
         {
-            Change(2, szOwner, "login", szOwner);
+            List<string[]> rows = objSvr.Read();
+            Server.Need(rows, "login", szOwner);
+            Change(rows, 2, szOwner);
         }
     }
 
@@ -216,6 +220,7 @@ namespace Microsoft.SqlServer.Management.Smo
     {
         public string Login;
         public string DefaultSchema;
+
         public User(Database objDB, string szName) : base(objDB.objSvr, "user", objDB.key[1], szName)
         {
         }
