@@ -35,15 +35,17 @@ internal partial class Module1
     {
         MethodInfo objJob = null;
         IntPtr[] aArguments = null;
+        int iParameters = 0;
         int iReturnCode = 0;
 
         // a command is a SQLServer function less "SQLServer" that takes arguments: not Init, not Disconnect
         if (args.Length >= 2)
         {
             objJob = typeof(Module1).GetMethod("SQLServer" + args[1], BindingFlags.Static | BindingFlags.NonPublic);
+            iParameters = objJob?.GetParameters().Length ?? 0;
         }
 
-        if (objJob == null || objJob.GetParameters().Length == 0 || objJob.GetParameters().Length != args.Length - 2)
+        if (iParameters == 0 || iParameters != args.Length - 2)
         {
             Console.Error.WriteLine("usage: msqladm SERVER COMMAND [ARGUMENT...]");
             return 2;
