@@ -6,7 +6,7 @@ internal partial class Module1
 {
     unsafe internal static int SQLServerDisconnect()
     {
-        tf();
+        SQLServerDisconnectInMsqladm();
         return 0;
     }
     unsafe internal static int SQLServerDatabaseDoesExist(sbyte* szDatabaseName)
@@ -35,7 +35,7 @@ internal partial class Module1
         }
         catch (Exception ex)
         {
-            tf();
+            SQLServerDisconnectInMsqladm();
             SMOErrorHandler(ex, 2);
             return 1;
         }
@@ -64,7 +64,7 @@ internal partial class Module1
             exSql = ex;
 
             // some error handling
-            tf();
+            SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
             iReturnCode = 1;
         }
@@ -103,7 +103,7 @@ internal partial class Module1
             exSql = e;
 
             // some error handling
-            tf();
+            SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
             return 1;
         }
@@ -127,7 +127,7 @@ internal partial class Module1
             exSql = e;
 
             // some error handling
-            tf();
+            SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
             return 1;
         }
@@ -152,7 +152,7 @@ internal partial class Module1
             exSql = e;
 
             // some error handling
-            tf();
+            SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
             return 1;
         }
@@ -193,7 +193,7 @@ internal partial class Module1
             exSql = ex;
 
             // some error handling
-            tf();
+            SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
             return 1;
         }
@@ -225,7 +225,7 @@ internal partial class Module1
                 exSql = ex;
 
                 // some error handling
-                tf();
+                SQLServerDisconnectInMsqladm();
                 SMOErrorHandler(exSql, 1);
                 iReturnCode = 1;
             }
@@ -272,7 +272,7 @@ internal partial class Module1
             exSql = ex;
 
             // some error handling
-            tf();
+            SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
             return 1;
         }
@@ -303,7 +303,7 @@ internal partial class Module1
             {
                 exSql = ex;
                 // some error handling
-                tf();
+                SQLServerDisconnectInMsqladm();
                 SMOErrorHandler(exSql, 1);
                 iReturnCode = 1;
             }

@@ -19,7 +19,7 @@ internal partial class Module1
         GlobalObjects.gSvr = new Server(new ServerConnection(GlobalObjects.gszServerName));
         GlobalObjects.gSvr.ConnectionContext.Connect();
     }
-    internal static void tf()
+    internal static void SQLServerDisconnectInMsqladm()
     {
         GlobalObjects.gSvr.ConnectionContext.Disconnect();
     }
