@@ -233,21 +233,21 @@ internal partial class Module1
 
         return iReturnCode;
     }
-    unsafe internal static int SQLServerDatabaseUserDoesExist(sbyte* szDatabaseName, sbyte* szuserName)
+    unsafe internal static int SQLServerDatabaseUserDoesExist(sbyte* szDatabaseName, sbyte* szUserName)
     {
         Database objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
 
         objDB.Refresh();
         objDB.Users.Refresh();
 
-        if (objDB.Users.Contains(new string(szuserName)) == true)
+        if (objDB.Users.Contains(new string(szUserName)) == true)
         {
             return 1;
         }
 
         return 0;
     }
-    unsafe internal static int SQLServerDatabaseUserCreate(sbyte* szDatabaseName, sbyte* szuserName, sbyte* szloginName, sbyte* szDatabaseRoleName)
+    unsafe internal static int SQLServerDatabaseUserCreate(sbyte* szDatabaseName, sbyte* szUserName, sbyte* szLoginName, sbyte* szDatabaseRoleName)
     {
         Database objDB = null;
         User objUser = null;
@@ -258,9 +258,9 @@ internal partial class Module1
             objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
             objDB.Refresh();
 
-            objUser = new User(objDB, new string(szuserName));
-            objUser.Login = new string(szloginName);
-            objUser.DefaultSchema = new string(szloginName);
+            objUser = new User(objDB, new string(szUserName));
+            objUser.Login = new string(szLoginName);
+            objUser.DefaultSchema = new string(szLoginName);
             objUser.Create();
 
             objUser.Refresh();
@@ -277,26 +277,26 @@ internal partial class Module1
             return 1;
         }
     }
-    unsafe internal static int SQLServerDatabaseUserDelete(sbyte* szDatabaseName, sbyte* szuserName)
+    unsafe internal static int SQLServerDatabaseUserDelete(sbyte* szDatabaseName, sbyte* szUserName)
     {
         int iReturnCode = 0;
         Exception exSql = null;
-        User objuser = null;
+        User objUser = null;
         Database objDB = null;
 
         iReturnCode = 0;
 
-        if (SQLServerDatabaseUserDoesExist(szDatabaseName, szuserName) != 0)
+        if (SQLServerDatabaseUserDoesExist(szDatabaseName, szUserName) != 0)
         {
             try
             {
                 objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
                 objDB.Refresh();
                 
-                objuser = new User(objDB, new string(szuserName));
-                objuser.Refresh();
+                objUser = new User(objDB, new string(szUserName));
+                objUser.Refresh();
 
-                objuser.Drop();
+                objUser.Drop();
                 iReturnCode = 0;
             }
             catch (Exception ex)
