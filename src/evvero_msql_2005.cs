@@ -43,8 +43,6 @@ internal partial class Module1
     unsafe internal static int SQLServerDatabaseDelete(sbyte* szDatabaseName)
     {
         int iReturnCode = 0;
-        bool bOK = true;
-        Exception exSql = null;
         
         try
         {
@@ -52,17 +50,15 @@ internal partial class Module1
             
             GlobalObjects.gSvr.Databases.Refresh();
 
-            if (GlobalObjects.gSvr.Databases.Contains(new string(szDatabaseName)) == bOK)
+            if (GlobalObjects.gSvr.Databases.Contains(new string(szDatabaseName)) == true)
             {
                 GlobalObjects.gSvr.KillDatabase(new string(szDatabaseName));
             }
 
             iReturnCode = 0;
         }
-        catch (Exception ex)
+        catch (Exception exSql)
         {
-            exSql = ex;
-
             // some error handling
             SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
@@ -86,8 +82,6 @@ internal partial class Module1
     {
         Login objLogin = null;
         
-        Exception exSql = null;
-        
         try
         {
             objLogin = new Login(GlobalObjects.gSvr, new string(szLoginName));
@@ -98,10 +92,8 @@ internal partial class Module1
 
             return 0;
         }
-        catch (Exception e)
+        catch (Exception exSql)
         {
-            exSql = e;
-
             // some error handling
             SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
@@ -112,8 +104,6 @@ internal partial class Module1
     {
         Login objLogin = null;
         
-        Exception exSql = null;
-
         try
         {
             objLogin = new Login(GlobalObjects.gSvr, new string(szLoginName));
@@ -122,10 +112,8 @@ internal partial class Module1
 
             return 0;
         }
-        catch (Exception e)
+        catch (Exception exSql)
         {
-            exSql = e;
-
             // some error handling
             SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
@@ -136,8 +124,6 @@ internal partial class Module1
     {
         Database objDB = null;
         
-        Exception exSql = null;
-        
         try
         {
             objDB = new Database(GlobalObjects.gSvr, new string(szDatabaseName));
@@ -147,10 +133,8 @@ internal partial class Module1
 
             return 0;
         }
-        catch (Exception e)
+        catch (Exception exSql)
         {
-            exSql = e;
-
             // some error handling
             SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
@@ -176,7 +160,6 @@ internal partial class Module1
     unsafe internal static int SQLServerDatabaseRoleCreate(sbyte* szDatabaseName, sbyte* szDatabaseRoleName)
     {
         Database objDB = null;
-        Exception exSql = null;
         DatabaseRole objRole = null;
         
         try
@@ -188,10 +171,8 @@ internal partial class Module1
             objRole.Create();
             return 0;
         }
-        catch (Exception ex)
+        catch (Exception exSql)
         {
-            exSql = ex;
-
             // some error handling
             SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
@@ -201,7 +182,6 @@ internal partial class Module1
     unsafe internal static int SQLServerDatabaseRoleDelete(sbyte* szDatabaseName, sbyte* szDatabaseRoleName)
     {
         int iReturnCode = 0;
-        Exception exSql = null;
         DatabaseRole objRole = null;
         Database objDB = null;
         
@@ -220,10 +200,8 @@ internal partial class Module1
                 objRole.Drop();
                 iReturnCode = 0;
             }
-            catch (Exception ex)
+            catch (Exception exSql)
             {
-                exSql = ex;
-
                 // some error handling
                 SQLServerDisconnectInMsqladm();
                 SMOErrorHandler(exSql, 1);
@@ -251,7 +229,6 @@ internal partial class Module1
     {
         Database objDB = null;
         User objUser = null;
-        Exception exSql = null;
         
         try
         {
@@ -267,10 +244,8 @@ internal partial class Module1
             objUser.AddToRole(new string(szDatabaseRoleName));
             return 0;
         }
-        catch (Exception ex)
+        catch (Exception exSql)
         {
-            exSql = ex;
-
             // some error handling
             SQLServerDisconnectInMsqladm();
             SMOErrorHandler(exSql, 1);
@@ -280,7 +255,6 @@ internal partial class Module1
     unsafe internal static int SQLServerDatabaseUserDelete(sbyte* szDatabaseName, sbyte* szUserName)
     {
         int iReturnCode = 0;
-        Exception exSql = null;
         User objUser = null;
         Database objDB = null;
 
@@ -299,9 +273,8 @@ internal partial class Module1
                 objUser.Drop();
                 iReturnCode = 0;
             }
-            catch (Exception ex)
+            catch (Exception exSql)
             {
-                exSql = ex;
                 // some error handling
                 SQLServerDisconnectInMsqladm();
                 SMOErrorHandler(exSql, 1);
